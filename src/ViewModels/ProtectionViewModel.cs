@@ -227,7 +227,7 @@ namespace app_pc.ViewModels
             // this.
             if (result.Request.Command == (ushort)BmsCommand.Protection &&
                 result.Request.IsWrite &&
-                result.State == BmsRequestState.Completed)
+                result.State == BmsRequestState.Success)
             {
                 ReadProtection();
             }
