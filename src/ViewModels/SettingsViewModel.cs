@@ -207,6 +207,10 @@ namespace app_pc.ViewModels
             {
                 field.Refresh();
             }
+            foreach (var field in SystemSettingsFields)
+            {
+                field.Refresh();
+            }
         }
 
         /// <summary>
@@ -221,7 +225,7 @@ namespace app_pc.ViewModels
 
             if (response.Command == 0x0900 &&
                 response.Data != null &&
-                response.Data.Length >= 32)
+                response.Data.Length >= 33)
             {
                 var parsedFields = ParseSettings0900Fields(response.Data);
                 var calib = new List<FieldItem>();
@@ -291,9 +295,9 @@ namespace app_pc.ViewModels
 
         private void ReadSettings()
         {
-            // Whole blocks are requested: 32 bytes for 0x0900 and 14 for 0x0980. ProcessResponse
+            // Whole blocks are requested: 33 bytes for 0x0900 and 14 for 0x0980. ProcessResponse
             // parses them as blocks only at these lengths or more.
-            _client.SendRead(0x0900, 32);
+            _client.SendRead(0x0900, 33);
             _client.SendRead(0x0980, 14);
             // Only one read is sent per distinct command, so the shared 0x0700 record is requested
             // once for both the BLE name and the MAC.
@@ -640,7 +644,7 @@ namespace app_pc.ViewModels
 
             // Field order and widths must match ParseSettings0900Fields and the offsets in
             // BuildSettings0900Meta.
-            var payload = new byte[0x20];
+            var payload = new byte[0x21];
             int offset = 0;
             ByteUtils.WriteUInt32(payload, ref offset, GetUInt32("Sett_PackVoltageCalib"));
             ByteUtils.WriteUInt32(payload, ref offset, GetUInt32("Sett_PackChargeCurrentCalib"));
@@ -710,9 +714,9 @@ namespace app_pc.ViewModels
             // CurrentLimitStart (2 bytes)
             list.Add(new FieldItem("Sett_CurrentLimitStart", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "A"));
             // HeatStartTemp (2 bytes)
-            list.Add(new FieldItem("Sett_HeatStartTemp", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "0.1C"));
+            list.Add(new FieldItem("Sett_HeatStartTemp", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "0.1K"));
             // HeatStopTemp (2 bytes)
-            list.Add(new FieldItem("Sett_HeatStopTemp", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "0.1C"));
+            list.Add(new FieldItem("Sett_HeatStopTemp", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "0.1K"));
             // TurnOffVoltage (2 bytes)
             list.Add(new FieldItem("Sett_SleepVoltage", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), "mV"));
             // TurnOffDelay (2 bytes)
@@ -742,7 +746,7 @@ namespace app_pc.ViewModels
             return list;
         }
 
-        private static void ReplaceFields(ObservableCollection<FieldItem> target, List<FieldItem> items, bool editable)
+        private void ReplaceFields(ObservableCollection<FieldItem> target, List<FieldItem> items, bool editable)
         {
             // Item instances are replaced, not updated, so bindings holding the old FieldItem
             // objects see no new values. The view filters each added item with the current
@@ -751,6 +755,7 @@ namespace app_pc.ViewModels
             for (int i = 0; i < items.Count; i++)
             {
                 items[i].IsEditable = editable;
+                items[i].RequiredPermission = _settingsMetaByKey[items[i].ResourceKey].RequiredPermission;
                 target.Add(items[i]);
             }
         }
