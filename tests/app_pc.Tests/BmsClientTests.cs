@@ -66,19 +66,26 @@ namespace app_pc.Tests
         }
 
         [Fact]
-        public void ReplyWithWrongCrc_IsReportedInvalid_AndRequestTimesOut()
+        public void RepliesNotForTheRequest_DoNotCompleteIt()
         {
             using (var line = new DeviceLine(0x0001))
             {
                 line.Client.SendRead(0x0000, 2);
                 line.Device.Read(9);
 
-                byte[] reply = DeviceLine.Frame(0x0001, 0x03, 0x0000, new byte[] { 0x12, 0x34 });
-                reply[reply.Length - 1] ^= 0xFF;
-                line.Device.Write(reply);
+                byte[] badCrc = DeviceLine.Frame(0x0001, 0x03, 0x0000, new byte[] { 0x12, 0x34 });
+                badCrc[badCrc.Length - 1] ^= 0xFF;
+                byte[] otherAddress = DeviceLine.Frame(0x0002, 0x03, 0x0000, new byte[] { 0x12, 0x34 });
+                byte[] otherCommand = DeviceLine.Frame(0x0001, 0x03, 0x0100, new byte[] { 0x12, 0x34 });
+                byte[] right = DeviceLine.Frame(0x0001, 0x03, 0x0000, new byte[] { 0x56, 0x78 });
+                line.Device.Write(badCrc.Concat(otherAddress).Concat(otherCommand).Concat(right).ToArray());
 
                 Assert.False(DeviceLine.Take(line.Responses).CrcValid);
-                Assert.Equal(BmsRequestState.Timeout, DeviceLine.Take(line.Completed).State);
+                Assert.Equal(0x0002, DeviceLine.Take(line.Responses).Address);
+                Assert.Equal(0x0100, DeviceLine.Take(line.Responses).Command);
+                BmsRequestResult result = DeviceLine.Take(line.Completed);
+                Assert.Equal(BmsRequestState.Success, result.State);
+                Assert.Equal(right, result.Response.RawBytes);
             }
         }
 
@@ -96,6 +103,7 @@ namespace app_pc.Tests
                 Assert.Null(result.Response);
                 Assert.Same(result, callbackResult);
                 Assert.Equal(Enumerable.Repeat(frame, 3).SelectMany(b => b).ToArray(), line.Device.ReadAll(100));
+                Assert.Equal(new[] { frame, frame, frame }, line.Sent);
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
 using app_pc.Protocol;
 using app_pc.Serial;
 
@@ -15,12 +17,21 @@ namespace app_pc.Tests
         public BmsClient Client { get; }
         public BlockingCollection<BmsResponse> Responses { get; } = new BlockingCollection<BmsResponse>();
         public BlockingCollection<BmsRequestResult> Completed { get; } = new BlockingCollection<BmsRequestResult>();
+        public List<byte[]> Sent { get; } = new List<byte[]>();
+
+        static DeviceLine()
+        {
+            // SerialPort raises DataReceived on the thread pool, and the tests block pool threads
+            // while they wait; without spare threads the event lags by up to a second on two cores.
+            ThreadPool.SetMinThreads(16, 16);
+        }
 
         public DeviceLine(ushort address)
         {
             Client = new BmsClient(new SerialPortService());
             Client.ResponseReceived += Responses.Add;
             Client.RequestCompleted += Completed.Add;
+            Client.DataSent += Sent.Add;
             Client.SetAddress(address);
             Client.Open(Device.SlaveName, 9600);
         }
