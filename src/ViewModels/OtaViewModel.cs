@@ -74,6 +74,10 @@ namespace app_pc.ViewModels
         /// </summary>
         public void NotifyDependenciesChanged()
         {
+            if (!_main.IsConnected)
+            {
+                IsUpgrading = false;
+            }
             StartUpgradeCommand.RaiseCanExecuteChanged();
         }
 

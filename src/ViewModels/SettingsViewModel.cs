@@ -550,6 +550,8 @@ namespace app_pc.ViewModels
             {
                 return false;
             }
+            // A row filled from the device can be edited, as after a block read.
+            item.IsEditable = true;
 
             if (meta.ValueType == SettingValueType.UInt8)
             {
@@ -578,6 +580,7 @@ namespace app_pc.ViewModels
                         string macText = Encoding.ASCII.GetString(data, 20, 17).TrimEnd('\0');
                         var macItem = FindSettingItem("Sett_BleMac");
                         if (macItem != null) macItem.Value = macText;
+                        if (macItem != null) macItem.IsEditable = true;
                     }
                 }
                 else
