@@ -133,7 +133,7 @@ namespace app_pc
         private static bool IsTextAllowed(string text)
         {
             // 仅允许输入数字
-            return Regex.IsMatch(text, "[0-9]+");
+            return Regex.IsMatch(text, "^[0-9]+$");
         }
 
         /// <summary>
@@ -467,6 +467,8 @@ del ""update.bat""
             ProcessStartInfo psi = new ProcessStartInfo
             {
                 FileName = batPath,
+                // The script names its files without a folder, so it runs in the install folder.
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = true,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden

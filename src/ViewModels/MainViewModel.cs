@@ -523,6 +523,10 @@ namespace app_pc.ViewModels
             if (MonitorVM != null) MonitorVM.IsConnected = false;
             _client.Close();
             IsConnected = false;
+            // Another device may answer after the next Connect, so its permission must be verified again.
+            IsPermissionVerified = false;
+            IsHighPermissionVerified = false;
+            UpdatePermissionLevel(PermissionLevel.None);
             AddStatusLog("已断开");
         }
 
@@ -762,7 +766,7 @@ namespace app_pc.ViewModels
                     _authInProgress = false;
                     _authPasswordBytes = null;
 
-                    if (response.Data.Length >= 2)
+                    if (response.Data != null && response.Data.Length >= 2)
                     {
                         ushort verifyStatus = (ushort)((response.Data[0] << 8) | response.Data[1]);
                         _rawPermissionStatus = verifyStatus;

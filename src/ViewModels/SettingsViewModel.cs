@@ -385,13 +385,15 @@ namespace app_pc.ViewModels
                 if (meta.Command == 0x0700)
                 {
                     // Name and MAC share one 37-byte 0x0700 record, with the name in bytes 0-19
-                    // and the MAC in bytes 20-36. Only the half being edited is filled; the other
-                    // half is sent as zeros.
+                    // and the MAC in bytes 20-36. The half being edited is filled from this item;
+                    // the other half keeps the other row's current text, so it is not erased.
                     byte[] combined = new byte[37];
                     if (item.ResourceKey == "Sett_BleName")
                     {
                         int len = Math.Min(rawValue.Length, 20);
                         Array.Copy(rawValue, 0, combined, 0, len);
+                        byte[] macValue = Encoding.ASCII.GetBytes(FindSettingItem("Sett_BleMac")?.Value ?? string.Empty);
+                        Array.Copy(macValue, 0, combined, 20, Math.Min(macValue.Length, 17));
                     }
                     else if (item.ResourceKey == "Sett_BleMac")
                     {
@@ -399,6 +401,8 @@ namespace app_pc.ViewModels
                         // text is cut.
                         int len = Math.Min(rawValue.Length, 17);
                         Array.Copy(rawValue, 0, combined, 20, len);
+                        byte[] nameValue = Encoding.ASCII.GetBytes(FindSettingItem("Sett_BleName")?.Value ?? string.Empty);
+                        Array.Copy(nameValue, 0, combined, 0, Math.Min(nameValue.Length, 20));
                     }
                     payload = combined;
                 }
