@@ -697,7 +697,7 @@ namespace app_pc.ViewModels
                 }
                 return;
             }
-            if (response.Command == 0x0B00 && !response.IsError)
+            if (response.Command == (ushort)BmsCommand.Protection && !response.IsError)
             {
                 if (ProtectionVM != null)
                 {
@@ -806,7 +806,7 @@ namespace app_pc.ViewModels
                         ProtectionVM.OnRequestCompleted(result);
                     }
 
-                    if (result.Request.Command == 0x0B00 &&
+                    if (result.Request.Command == (ushort)BmsCommand.Protection &&
                         result.Request.IsWrite &&
                         result.State == BmsRequestState.Timeout)
                     {
@@ -861,7 +861,7 @@ namespace app_pc.ViewModels
         {
             switch (command)
             {
-                case 0x0B00:
+                case (ushort)BmsCommand.Protection:
                     return isWrite ? "保护参数写入成功" : "保护参数读取成功";
                 case 0x0200:
                     return "历史记录读取成功";
