@@ -682,9 +682,9 @@ namespace app_pc.ViewModels
             // count, in the order ParseSettings0980Fields reads them.
             var payload = new byte[0x0E];
             int offset = 0;
-            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_RemainingCapacity"), scaleFactor: 1));
-            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_FullCapacity"), scaleFactor: 1));
-            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_DesignCapacity"), scaleFactor: 1));
+            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_RemainingCapacity"), scaleFactor: SettingsCapacityScaleFactor));
+            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_FullCapacity"), scaleFactor: SettingsCapacityScaleFactor));
+            ByteUtils.WriteUInt32(payload, ref offset, ByteUtils.ToDeviceScaled(FieldItemExtensions.GetFieldUInt32(Settings0980Fields, "Sett_DesignCapacity"), scaleFactor: SettingsCapacityScaleFactor));
             ByteUtils.WriteUInt16(payload, ref offset, FieldItemExtensions.GetFieldUInt16(Settings0980Fields, "Sett_CycleCount"));
             return payload;
         }
@@ -745,9 +745,9 @@ namespace app_pc.ViewModels
             if (data == null) return list;
             
             int offset = 0;
-            list.Add(new FieldItem("Sett_RemainingCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: 1).ToString(CultureInfo.InvariantCulture), "mAh"));
-            list.Add(new FieldItem("Sett_FullCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: 1).ToString(CultureInfo.InvariantCulture), "mAh"));
-            list.Add(new FieldItem("Sett_DesignCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: 1).ToString(CultureInfo.InvariantCulture), "mAh"));
+            list.Add(new FieldItem("Sett_RemainingCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: SettingsCapacityScaleFactor).ToString(CultureInfo.InvariantCulture), "mAh"));
+            list.Add(new FieldItem("Sett_FullCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: SettingsCapacityScaleFactor).ToString(CultureInfo.InvariantCulture), "mAh"));
+            list.Add(new FieldItem("Sett_DesignCapacity", ByteUtils.FromDeviceScaled(ByteUtils.ReadUInt32(data, ref offset), scaleFactor: SettingsCapacityScaleFactor).ToString(CultureInfo.InvariantCulture), "mAh"));
             list.Add(new FieldItem("Sett_CycleCount", ByteUtils.ReadUInt16(data, ref offset).ToString(CultureInfo.InvariantCulture), ""));
 
             return list;
