@@ -272,8 +272,8 @@ namespace app_pc.ViewModels
 
             if (data.Length - index < 4) { return snapshot; }
             // Temperatures are kept as tenths of a degree and later divided by 10 for display.
-            short tMosU = ByteUtils.ToCelsiusTimes10(ByteUtils.ReadInt16(data, ref index));
-            short tEnvU = ByteUtils.ToCelsiusTimes10(ByteUtils.ReadInt16(data, ref index));
+            short mosTemp = ByteUtils.ToCelsiusTimes10(ByteUtils.ReadInt16(data, ref index));
+            short envTemp = ByteUtils.ToCelsiusTimes10(ByteUtils.ReadInt16(data, ref index));
 
             byte tempCount = ByteUtils.ReadByte(data, ref index);
             // The tail after the count needs 2 bytes per sensor, then 4 soc current + 1 state + 1
@@ -377,8 +377,8 @@ namespace app_pc.ViewModels
 
             snapshot.CellCount = cellCount.ToString(CultureInfo.InvariantCulture);
             snapshot.TempCount = tempCount.ToString(CultureInfo.InvariantCulture);
-            snapshot.MosTemp = ByteUtils.FormatSigned(tMosU, 10.0);
-            snapshot.EnvTemp = ByteUtils.FormatSigned(tEnvU, 10.0);
+            snapshot.MosTemp = ByteUtils.FormatSigned(mosTemp, 10.0);
+            snapshot.EnvTemp = ByteUtils.FormatSigned(envTemp, 10.0);
             snapshot.SocCurrent = ByteUtils.FormatSigned(socCurrent, 1000.0);
             snapshot.CellVoltageItems = cellVoltages.Select(v => (v / 1000.0).ToString("F3", CultureInfo.InvariantCulture)).ToList();
             snapshot.CellTempItems = cellTemps.Select(v => (v / 10.0).ToString("F1", CultureInfo.InvariantCulture)).ToList();
