@@ -295,7 +295,7 @@ namespace app_pc.ViewModels
                         // Column counts only ever grow, so a reading with fewer cells than an
                         // earlier one still gets the widest layout; older records are padded first
                         // so every row in Records has the same shape.
-                        AddRecordWithLimit(new MonitorRecord(DateTime.Now, snapshot, _maxCellCount, _maxTempCount));
+                        AddRecord(new MonitorRecord(DateTime.Now, snapshot, _maxCellCount, _maxTempCount));
                         LastRecordTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         ExportRecordsCommand.RaiseCanExecuteChanged();
                         ClearRecordsCommand.RaiseCanExecuteChanged();
@@ -583,7 +583,7 @@ namespace app_pc.ViewModels
         /// Records grows without limit while recording, so memory use rises with recording length
         /// and polling rate.
         /// </summary>
-        private void AddRecordWithLimit(MonitorRecord record)
+        private void AddRecord(MonitorRecord record)
         {
             // 完整记录所有数据，不设置上限
             Records.Add(record);
